@@ -4,7 +4,6 @@ using System.Diagnostics;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Rhino;
-using Rig.Extensions;
 using Rig.Rendering;
 
 namespace Rig.Plugin;

@@ -9,9 +9,7 @@ using Microsoft.Extensions.Logging;
 
 using Rhino;
 
-using Rig.Eto;
 using Rig.Plugin;
-using Rig.Scripting;
 
 using Rhino.UI;
 
