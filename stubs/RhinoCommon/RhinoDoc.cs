@@ -25,7 +25,8 @@ public sealed class RhinoDoc
     public static event EventHandler<DocumentSaveEventArgs> EndSaveDocument;
     public static event EventHandler<RhinoObjectEventArgs> AddRhinoObject;
     public static event EventHandler<RhinoObjectEventArgs> DeleteRhinoObject;
-    public static event EventHandler<RhinoObjectEventArgs> UndeleteRhinoObject;
+    /// <summary>The stand-in has no undo, so nothing is ever undeleted.</summary>
+    public static event EventHandler<RhinoObjectEventArgs> UndeleteRhinoObject { add { } remove { } }
     public static event EventHandler<RhinoReplaceObjectEventArgs> ReplaceRhinoObject;
     public static event EventHandler<RhinoModifyObjectAttributesEventArgs> ModifyObjectAttributes;
 
