@@ -17,11 +17,11 @@ public static class Log
 
     public static string LogFilePath => _fileSink.FilePath;
 
-    private static ILoggerFactory CreateDefaultFactory()
+    private static ILoggerFactory CreateDefaultFactory(Action<ILoggingBuilder> configure = null)
     {
         return LoggerFactory.Create(builder =>
         {
-            builder.SetMinimumLevel(LogLevel.Information);
+            builder.SetMinimumLevel(LogLevel.Trace); // RigLoggerProvider.MinimumLevel filters
             builder.AddProvider(new RigLoggerProvider(msg =>
             {
                 Console.WriteLine(msg);
@@ -34,6 +34,7 @@ public static class Log
                 }
                 _fileSink.Write(msg);
             }));
+            configure?.Invoke(builder);
         });
     }
 
@@ -53,11 +54,7 @@ public static class Log
     {
         if (_ownsFactory)
             _factory.Dispose();
-        _factory = LoggerFactory.Create(builder =>
-        {
-            builder.SetMinimumLevel(LogLevel.Information);
-            configure(builder);
-        });
+        _factory = CreateDefaultFactory(configure);
         _ownsFactory = true;
     }
 
