@@ -1,32 +1,11 @@
 // Stand-in for Eto.Forms written for Rig's build and host (only what Rig, its host and tests use); this is not Eto itself.
 namespace Eto.Drawing;
 
-public readonly record struct Size
-{
-    public Size(int width, int height)
-    {
-        Width = width;
-        Height = height;
-    }
+public readonly record struct Size(int Width, int Height);
 
-    public int Width { get; }
-    public int Height { get; }
-}
-
-public readonly record struct Padding
+public readonly record struct Padding(int Horizontal, int Vertical)
 {
     public Padding(int all) : this(all, all) { }
-
-    public Padding(int horizontal, int vertical)
-    {
-        Left = Right = horizontal;
-        Top = Bottom = vertical;
-    }
-
-    public int Left { get; }
-    public int Top { get; }
-    public int Right { get; }
-    public int Bottom { get; }
 }
 
 /// <summary>An RGBA colour with float components in 0..1.</summary>
@@ -54,8 +33,6 @@ public readonly record struct Color
     public static Color FromArgb(int red, int green, int blue, int alpha = 255) =>
         new(red / 255f, green / 255f, blue / 255f, alpha / 255f);
 
-    public override string ToString() => $"#{Rb:X2}{Gb:X2}{Bb:X2}{Ab:X2}";
-
     private static byte ToByte(float value) => (byte)Math.Round(Math.Clamp(value, 0f, 1f) * 255f);
 }
 
@@ -73,13 +50,8 @@ public enum SystemFont
 
 public class Font
 {
-    public Font(SystemFont systemFont, float size)
-    {
-        SystemFont = systemFont;
-        Size = size;
-    }
+    public Font(SystemFont systemFont, float size) => Size = size;
 
-    public SystemFont SystemFont { get; }
     public float Size { get; }
 }
 

@@ -85,14 +85,9 @@ public class Label : Control
 
 public class TableCell
 {
-    public TableCell(Control control, bool expand = false)
-    {
-        Control = control;
-        ScaleWidth = expand;
-    }
+    public TableCell(Control control, bool expand = false) => Control = control;
 
-    public Control Control { get; set; }
-    public bool ScaleWidth { get; set; }
+    public Control Control { get; }
 }
 
 public class TableRow
