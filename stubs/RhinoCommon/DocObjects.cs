@@ -131,7 +131,6 @@ public class RhinoObjectEventArgs : EventArgs
     internal RhinoObjectEventArgs(RhinoObject theObject) => TheObject = theObject;
 
     public RhinoObject TheObject { get; }
-    public Guid ObjectId => TheObject.Id;
 }
 
 public class RhinoReplaceObjectEventArgs : EventArgs
@@ -156,5 +155,4 @@ public class RhinoModifyObjectAttributesEventArgs : EventArgs
 
     public RhinoObject RhinoObject { get; }
     public ObjectAttributes OldAttributes { get; }
-    public ObjectAttributes NewAttributes => RhinoObject.Attributes;
 }

@@ -11,9 +11,9 @@ public struct Point3d
         Z = z;
     }
 
-    public double X { get; set; }
-    public double Y { get; set; }
-    public double Z { get; set; }
+    public double X { get; }
+    public double Y { get; }
+    public double Z { get; }
 
     public static Point3d Origin => new Point3d(0, 0, 0);
 

@@ -65,7 +65,7 @@ public sealed class RhinoDoc
     /// <summary>Raises EndSaveDocument (the stand-in writes no .3dm).</summary>
     public bool Save()
     {
-        EndSaveDocument?.Invoke(null, new DocumentSaveEventArgs(this, Path));
+        EndSaveDocument?.Invoke(null, new DocumentSaveEventArgs(this));
         return true;
     }
 
@@ -96,14 +96,9 @@ public class DocumentOpenEventArgs : EventArgs
 
 public class DocumentSaveEventArgs : EventArgs
 {
-    internal DocumentSaveEventArgs(RhinoDoc document, string fileName)
-    {
-        Document = document;
-        FileName = fileName;
-    }
+    internal DocumentSaveEventArgs(RhinoDoc document) => Document = document;
 
     public RhinoDoc Document { get; }
-    public string FileName { get; }
 }
 
 public static class RhinoApp
