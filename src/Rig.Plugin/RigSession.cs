@@ -150,6 +150,9 @@ public class RigSession
         {
             foreach (var part in batch.AttributeDirty)
                 _renderer.ModifyAttributes(doc, part);
+            // The preview draws the attributes too: redraw its items with these parts dirty.
+            if (DefaultOutputMode == RenderTarget.Preview)
+                _renderer.Render(doc, _changeTracker.RegisteredComponents, new HashSet<Part>(batch.AttributeDirty, ReferenceComparer<Part>.Instance));
         }
 
         doc.Views?.Redraw();
