@@ -32,6 +32,14 @@ public class Control
     }
 
     protected internal virtual void OnMouseDown(MouseEventArgs e) => MouseDown?.Invoke(this, e);
+
+    /// <summary>Sets a value, raising its change event only when the value changes.</summary>
+    private protected void Change<T>(ref T field, T value, EventHandler<EventArgs> changed)
+    {
+        if (EqualityComparer<T>.Default.Equals(field, value)) return;
+        field = value;
+        changed?.Invoke(this, EventArgs.Empty);
+    }
 }
 
 public abstract class Container : Control
@@ -141,12 +149,7 @@ public class CheckBox : Control
     public bool? Checked
     {
         get => _checked;
-        set
-        {
-            if (_checked == value) return;
-            _checked = value;
-            CheckedChanged?.Invoke(this, EventArgs.Empty);
-        }
+        set => Change(ref _checked, value, CheckedChanged);
     }
 
     public event EventHandler<EventArgs> CheckedChanged;
@@ -159,12 +162,7 @@ public class ColorPicker : Control
     public Color Value
     {
         get => _value;
-        set
-        {
-            if (_value == value) return;
-            _value = value;
-            ValueChanged?.Invoke(this, EventArgs.Empty);
-        }
+        set => Change(ref _value, value, ValueChanged);
     }
 
     public event EventHandler<EventArgs> ValueChanged;
@@ -194,9 +192,7 @@ public class DropDown : Control
         {
             if (value < -1 || value >= (_items?.Count ?? 0))
                 throw new ArgumentOutOfRangeException(nameof(value), value, "SelectedIndex must be -1 or index an item of DataStore.");
-            if (_selectedIndex == value) return;
-            _selectedIndex = value;
-            SelectedIndexChanged?.Invoke(this, EventArgs.Empty);
+            Change(ref _selectedIndex, value, SelectedIndexChanged);
         }
     }
 
@@ -210,12 +206,7 @@ public class NumericStepper : Control
     public double Value
     {
         get => _value;
-        set
-        {
-            if (_value.Equals(value)) return;
-            _value = value;
-            ValueChanged?.Invoke(this, EventArgs.Empty);
-        }
+        set => Change(ref _value, value, ValueChanged);
     }
 
     public event EventHandler<EventArgs> ValueChanged;
@@ -228,12 +219,7 @@ public class Slider : Control
     public int Value
     {
         get => _value;
-        set
-        {
-            if (_value == value) return;
-            _value = value;
-            ValueChanged?.Invoke(this, EventArgs.Empty);
-        }
+        set => Change(ref _value, value, ValueChanged);
     }
 
     public event EventHandler<EventArgs> ValueChanged;
@@ -247,13 +233,7 @@ public class TextBox : Control
     public string Text
     {
         get => _text;
-        set
-        {
-            value ??= string.Empty;
-            if (string.Equals(_text, value, StringComparison.Ordinal)) return;
-            _text = value;
-            TextChanged?.Invoke(this, EventArgs.Empty);
-        }
+        set => Change(ref _text, value ?? string.Empty, TextChanged);
     }
 
     public event EventHandler<EventArgs> TextChanged;

@@ -28,26 +28,15 @@ public class GenerationTests
     [Fact]
     public void Generate_EmitsEverySectionOfTheDocument()
     {
-        var (doc, dir) = ProjectWithDocument();
-        AddPoint(doc, "anchor point");
-        doc.Layers.Add(new Layer { Name = "walls" });
-        doc.Materials.Add(new Material { Name = "oak" });
-        doc.InstanceDefinitions.Add(new InstanceDefinition { Name = "chair" });
-        doc.NamedViews.Add(new ViewInfo { Name = "front" });
-        doc.NamedConstructionPlanes.Add(new ConstructionPlane { Name = "tilted" });
-        doc.Groups.Add(new Group { Name = "posts" });
-        doc.DimStyles.Add(new DimensionStyle { Name = "metric" });
-        doc.Linetypes.Add(new Linetype { Name = "dashed" });
-        doc.HatchPatterns.Add(new HatchPattern { Name = "grid" });
-        doc.Views.AddPageView("sheet 1");
-        doc.Strings.SetString("client", "Acme");
+        var dir = ProjectWithDocument().Dir;
+        var doc = TestSupport.DocumentWithEveryKindOfName();
 
         var source = Generate(doc, dir);
 
         Assert.Contains("namespace Fence;", source);
         Assert.Contains("public class Document : Rig.Document", source);
-        Assert.Contains("public sealed class AnchorPoint(RhinoDoc doc, ObjectChangeHub objectChangeHub) : RhinoInput(\"anchor point\", doc, objectChangeHub);", source);
-        Assert.Contains("public sealed class AnchorPoints(", source);
+        Assert.Contains("public sealed class GatePost(RhinoDoc doc, ObjectChangeHub objectChangeHub) : RhinoInput(\"gate post\", doc, objectChangeHub);", source);
+        Assert.Contains("public sealed class GatePosts(", source);
         Assert.Contains("public static Layer Walls => FindByName(\"walls\");", source);
         Assert.Contains("public static Material Oak => FindByName(\"oak\");", source);
         Assert.Contains("public static InstanceDefinition Chair => FindByName(\"chair\");", source);

@@ -96,7 +96,7 @@ public class LoadingTests
         File.Copy(Path.Combine(TestSupport.SampleDirectory, "SampleModel.cs"), source);
         File.WriteAllText(Path.Combine(dir, "Sample.csproj"), File.ReadAllText(Path.Combine(TestSupport.SampleDirectory, "Sample.csproj"))
             .Replace(@"..\..\", TestSupport.RepoRoot + Path.DirectorySeparatorChar));
-        var doc = DocumentWithEveryKindOfName();
+        var doc = TestSupport.DocumentWithEveryKindOfName();
         DocumentCodeGenerator.Generate(doc, dir, "Sample"); // the build proves Document.cs compiles in a user's project
         Assert.True(File.Exists(Path.Combine(dir, "Document.cs")));
         Build(dir);
@@ -140,23 +140,5 @@ public class LoadingTests
         var errors = build.StandardError.ReadToEnd();
         build.WaitForExit();
         Assert.True(build.ExitCode == 0, output.Result + errors);
-    }
-
-    private static RhinoDoc DocumentWithEveryKindOfName()
-    {
-        var doc = RhinoDoc.CreateHeadless(null);
-        doc.Objects.Add(new Point(Point3d.Origin), new ObjectAttributes { Name = "gate post" }, null, false);
-        doc.Layers.Add(new Layer { Name = "walls" });
-        doc.Materials.Add(new Material { Name = "oak" });
-        doc.InstanceDefinitions.Add(new InstanceDefinition { Name = "chair" });
-        doc.NamedViews.Add(new ViewInfo { Name = "front" });
-        doc.NamedConstructionPlanes.Add(new ConstructionPlane { Name = "tilted" });
-        doc.Groups.Add(new Group { Name = "posts" });
-        doc.DimStyles.Add(new DimensionStyle { Name = "metric" });
-        doc.Linetypes.Add(new Linetype { Name = "dashed" });
-        doc.HatchPatterns.Add(new HatchPattern { Name = "grid" });
-        doc.Views.AddPageView("sheet 1");
-        doc.Strings.SetString("client", "Acme");
-        return doc;
     }
 }

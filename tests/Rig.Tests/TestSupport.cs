@@ -1,5 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using Rhino;
+using Rhino.DocObjects;
+using Rhino.Geometry;
 using Rig;
 using Rig.Plugin;
 using Xunit;
@@ -52,6 +54,25 @@ internal static class TestSupport
         {
             RhinoApp.CommandWindowCaptureEnabled = false;
         }
+    }
+
+    /// <summary>A named object and an entry in each of the tables that Document.cs exposes.</summary>
+    public static RhinoDoc DocumentWithEveryKindOfName()
+    {
+        var doc = RhinoDoc.CreateHeadless(null);
+        doc.Objects.Add(new Point(Point3d.Origin), new ObjectAttributes { Name = "gate post" }, null, false);
+        doc.Layers.Add(new Layer { Name = "walls" });
+        doc.Materials.Add(new Material { Name = "oak" });
+        doc.InstanceDefinitions.Add(new InstanceDefinition { Name = "chair" });
+        doc.NamedViews.Add(new ViewInfo { Name = "front" });
+        doc.NamedConstructionPlanes.Add(new ConstructionPlane { Name = "tilted" });
+        doc.Groups.Add(new Group { Name = "posts" });
+        doc.DimStyles.Add(new DimensionStyle { Name = "metric" });
+        doc.Linetypes.Add(new Linetype { Name = "dashed" });
+        doc.HatchPatterns.Add(new HatchPattern { Name = "grid" });
+        doc.Views.AddPageView("sheet 1");
+        doc.Strings.SetString("client", "Acme");
+        return doc;
     }
 
     public static string TempDirectory()
