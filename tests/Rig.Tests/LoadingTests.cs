@@ -11,12 +11,6 @@ using Xunit;
 
 namespace Rig.Tests;
 
-// With TestModel, the test assembly holds two Model types: ActivateAssembly must refuse it.
-public sealed class SecondTestModel : Model
-{
-    protected override void Configure(ModelBuilder builder) => builder.Root<TestRoot>();
-}
-
 public class LoadingTests
 {
     private static RigSession Session() => new() { DefaultOutputMode = null };
@@ -64,7 +58,7 @@ public class LoadingTests
         var loader = new ProjectLoader(null, session);
 
         Assert.False(loader.ActivateAssembly(typeof(Eto.Forms.Control).Assembly, doc, false));
-        Assert.False(loader.ActivateAssembly(typeof(SecondTestModel).Assembly, doc, false));
+        Assert.False(loader.ActivateAssembly(typeof(TestModel).Assembly, doc, false)); // several Model types
         Assert.Same(active, session.ActiveModel);
     }
 

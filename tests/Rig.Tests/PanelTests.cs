@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using Rhino;
+using Rig.Logging;
 using Rig.Plugin;
 using Rig.UI;
 using Xunit;
@@ -28,6 +29,7 @@ public sealed class ControlsModel<TControls> : Model where TControls : IControls
     {
         builder.Root<TestBeam>();
         builder.Controls<TControls>();
+        builder.Logging.AddRhinoLogger();
     }
 }
 
