@@ -69,12 +69,15 @@ public class LoadingTests
         var session = Session();
         var store = session.Activate(new TestModel(), doc);
         store.GetRequiredService<PostSettings>().Count.Value = 3;
+        store.GetRequiredService<PostSettings>().Colour.Value = System.Drawing.Color.FromArgb(0, 128, 255);
         var path = Path.Combine(TestSupport.TempDirectory(), "Fence.json");
 
         store.GetRequiredService<SignalStore>().Save(path);
         var saved = JsonSerializer.Deserialize<Dictionary<string, Dictionary<string, string>>>(File.ReadAllText(path));
         Assert.Equal("3", saved["PostSettings"]["Count"]);
-        Assert.Equal(3, session.Activate(new TestModel(), doc, path).GetRequiredService<PostSettings>().Count.Value);
+        var readBack = session.Activate(new TestModel(), doc, path).GetRequiredService<PostSettings>();
+        Assert.Equal(3, readBack.Count.Value);
+        Assert.Equal(System.Drawing.Color.FromArgb(0, 128, 255), readBack.Colour.Value);
 
         File.WriteAllText(path, """{"PostSettings": {"Count": "lots", "Height": "7"}}""");
         var restored = session.Activate(new TestModel(), doc, path).GetRequiredService<PostSettings>();

@@ -1,4 +1,4 @@
-using System.Globalization;
+using System.ComponentModel;
 using System.Reflection;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
@@ -58,7 +58,7 @@ internal sealed class SignalStore(IServiceProvider sp,
             {
                 if (!stored.TryGetValue(section, out var byKey))
                     stored[section] = byKey = [];
-                byKey[key] = Convert.ToString(value, CultureInfo.InvariantCulture)!;
+                byKey[key] = TypeDescriptor.GetConverter(value.GetType()).ConvertToInvariantString(value)!;
                 Log.LogDebug("[Persist] Save: {Section}.{Key} = {Value}", section, key, byKey[key]);
             }
         }
@@ -117,7 +117,7 @@ internal sealed class SignalStore(IServiceProvider sp,
         {
             var t       = prop.PropertyType;
             var typed   = t.IsEnum ? Enum.Parse(t, raw)
-                                   : Convert.ChangeType(raw, t, CultureInfo.InvariantCulture);
+                                   : TypeDescriptor.GetConverter(t).ConvertFromInvariantString(raw);
             prop.SetValue(signal, typed);
         }
         catch (Exception ex)
