@@ -140,6 +140,10 @@ bool Run(string[] words, string line)
         case "set":
             SetInput(InputControls().ElementAt(int.Parse(words[1]) - 1), string.Join(' ', words.Skip(2)));
             break;
+        case "click":
+            var text = string.Join(' ', words.Skip(1));
+            OpenControls().OfType<Label>().First(l => l.Text.EndsWith(text)).OnMouseDown(new MouseEventArgs());
+            break;
         case "wait":
             waitUntil = DateTime.UtcNow.AddSeconds(Number(1));
             break;
@@ -172,14 +176,17 @@ static void AddToTable(RhinoDoc doc, string table, string name, string value)
     }
 }
 
-// The input controls of the open panels, in the order Panel numbers them.
-static IEnumerable<Control> InputControls()
+// The controls of the open panels, in the order Panel prints them.
+static IEnumerable<Control> OpenControls()
 {
     IEnumerable<Control> Walk(Control control) =>
         new[] { control }.Concat(control is Container container ? container.Controls.SelectMany(Walk) : []);
-    return Panels.GetOpenPanelIds().SelectMany(id => Walk((Control)Panels.GetPanel(id)))
-        .Where(c => c is CheckBox or ColorPicker or DropDown or NumericStepper or Slider or TextBox);
+    return Panels.GetOpenPanelIds().SelectMany(id => Walk((Control)Panels.GetPanel(id)));
 }
+
+// The input controls of the open panels, in the order Panel numbers them.
+static IEnumerable<Control> InputControls() =>
+    OpenControls().Where(c => c is CheckBox or ColorPicker or DropDown or NumericStepper or Slider or TextBox);
 
 static void PrintControl(Control control, int depth)
 {
