@@ -140,7 +140,10 @@ internal class ChangeTracker
                 items.RemoveAt(i);
                 // Track the removed component's geometry for display node cleanup
                 lock (_dirtyLock)
+                {
+                    _dirty.Remove(item);
                     _removedParts.Add(item);
+                }
             }
 
             // Handle grow
