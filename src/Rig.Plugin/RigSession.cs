@@ -110,7 +110,7 @@ public class RigSession
         _log.LogDebug("[RigSession] ActivateModel called for '{TypeName}'", model?.GetType().Name);
 
         if (ActiveModel is not null)
-            _renderer.RemoveDocumentObjects(doc);
+            _renderer.RemoveDocumentObjects(ActiveDoc);
 
         ActiveModel = model;
         ActiveDoc = doc;
