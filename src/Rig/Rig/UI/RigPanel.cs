@@ -83,7 +83,7 @@ public class RigPanel : SysPanel
 		}
 
 		// Add spacer to push controls to top
-		layout.Add(null, true); // vertical stretch
+		layout.Add(null, yscale: true); // vertical stretch
 
 		// Wrap in scrollable container
 		Content = new Scrollable
