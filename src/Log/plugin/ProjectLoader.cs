@@ -187,7 +187,11 @@ namespace Rig.Plugin
             _loadContext = null;
         }
 
-        public void Dispose() => Unload();
+        public void Dispose()
+        {
+            _liveReloadService?.Dispose();
+            Unload();
+        }
 
 
         public static bool WaitForFileReady(string path, int timeoutMs)
