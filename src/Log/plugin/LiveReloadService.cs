@@ -28,6 +28,7 @@ sealed class LiveReloadService : IDisposable
 
     private FileSystemWatcher _sourceWatcher;
     private Timer _debounceTimer;
+    private readonly object _buildLock = new();
 
     public LiveReloadService(string assemblyPath, string projectDirectory, RhinoDoc doc, ProjectLoader projectLoader)
     {
@@ -61,7 +62,7 @@ sealed class LiveReloadService : IDisposable
 
     public void TriggerBuildAndReload()
     {
-        _ = Task.Run(BuildAndReload);
+        _ = Task.Run(RunBuildAndReload);
     }
 
     public void Dispose()
@@ -90,8 +91,18 @@ sealed class LiveReloadService : IDisposable
         _debounceTimer?.Dispose();
         _debounceTimer = new Timer(_ =>
         {
-            _ = Task.Run(BuildAndReload);
+            _ = Task.Run(RunBuildAndReload);
         }, null, 500, Timeout.Infinite);
+    }
+
+    // One build at a time, and a build that cannot run is reported rather than lost with its task.
+    private void RunBuildAndReload()
+    {
+        lock (_buildLock)
+        {
+            try { BuildAndReload(); }
+            catch (Exception ex) { RhinoApp.InvokeOnUiThread(() => Log.LogError(ex, "[LiveReload] Build could not run")); }
+        }
     }
 
 
