@@ -110,8 +110,9 @@ sealed class LiveReloadService : IDisposable
     {
         RhinoApp.InvokeOnUiThread(() => Log.LogInformation("[LiveReload] Source change detected - building project..."));
 
-        // Find the .csproj
-        var csproj = Directory.GetFiles(_projectDirectory, "*.csproj", SearchOption.TopDirectoryOnly);
+        // Find the .csproj of the loaded project
+        var projectName = Path.GetFileNameWithoutExtension(_assemblyPath);
+        var csproj = Directory.GetFiles(_projectDirectory, projectName + ".csproj", SearchOption.TopDirectoryOnly);
         if (csproj.Length == 0)
         {
             RhinoApp.InvokeOnUiThread(() => Log.LogError("[LiveReload] No .csproj found in project directory."));
@@ -119,7 +120,7 @@ sealed class LiveReloadService : IDisposable
         }
 
         // Extract target framework to avoid building all frameworks
-        var targetFramework = ProjectLoader.GetTargetFramework(_projectDirectory);
+        var targetFramework = ProjectLoader.GetTargetFramework(_projectDirectory, projectName);
 
         // Build
         var psi = new ProcessStartInfo

@@ -53,7 +53,7 @@ namespace Rig.Plugin
                 Log.LogInformation("Reading file \"{Path}\"", csprojPath);
                 RhinoApp.Wait();
 
-                var targetFramework = GetTargetFrameworkFromProject(projectDir);
+                var targetFramework = GetTargetFrameworkFromProject(projectDir, projectName);
                 if (targetFramework == null)
                 {
                     Log.LogError("No .csproj file found or no <TargetFramework> defined in: {Directory}", projectDir);
@@ -239,14 +239,14 @@ namespace Rig.Plugin
         /// <summary>
         /// Reads the .csproj to extract the target framework (e.g., net8.0).
         /// </summary>
-        public static string GetTargetFramework(string projectDirectory)
+        public static string GetTargetFramework(string projectDirectory, string projectName = null)
         {
-            return GetTargetFrameworkFromProject(projectDirectory);
+            return GetTargetFrameworkFromProject(projectDirectory, projectName);
         }
 
-        private static string GetTargetFrameworkFromProject(string projectDirectory)
+        private static string GetTargetFrameworkFromProject(string projectDirectory, string projectName = null)
         {
-            var csprojFiles = Directory.GetFiles(projectDirectory, "*.csproj", SearchOption.TopDirectoryOnly);
+            var csprojFiles = Directory.GetFiles(projectDirectory, (projectName ?? "*") + ".csproj", SearchOption.TopDirectoryOnly);
             if (csprojFiles.Length == 0) return null;
 
             try
