@@ -244,7 +244,7 @@ namespace Rig.Plugin
             return GetTargetFrameworkFromProject(projectDirectory, projectName);
         }
 
-        private static string GetTargetFrameworkFromProject(string projectDirectory, string projectName = null)
+        private static string GetTargetFrameworkFromProject(string projectDirectory, string projectName)
         {
             var csprojFiles = Directory.GetFiles(projectDirectory, (projectName ?? "*") + ".csproj", SearchOption.TopDirectoryOnly);
             if (csprojFiles.Length == 0) return null;
