@@ -145,9 +145,9 @@ namespace Rig.Plugin
 
             var modelType = types[0];
             var model = (Model)Activator.CreateInstance(modelType);
-            var (serviceProvider, inputsType, outputsType) = model.Initialize(doc);
+            var (serviceProvider, rootType, controlsType) = model.Initialize(doc);
             serviceProvider.GetRequiredService<SignalStore>().Load(GetJsonPath());
-            _session.Activate(model, serviceProvider, inputsType, outputsType, doc, isReload);
+            _session.Activate(model, serviceProvider, rootType, controlsType, doc, isReload);
             return true;
         }
 
