@@ -66,54 +66,54 @@ internal class ChangeTracker
         Full = 1
     }
 
-    private void MarkDirty(Part geometry, DirtyLevel level)
+    private void MarkDirty(Part part, DirtyLevel level)
     {
         lock (_dirtyLock)
         {
-            if (!_dirty.TryGetValue(geometry, out var existing) || level > existing)
-                _dirty[geometry] = level;
+            if (!_dirty.TryGetValue(part, out var existing) || level > existing)
+                _dirty[part] = level;
         }
         ThrottledDispatch();
     }
 
     // Geometry changed (touches all renderers) → upgrade to Full
-    private void OnGeometryInvalidated(Part geometry)
-        => MarkDirty(geometry, DirtyLevel.Full);
+    private void OnGeometryInvalidated(Part part)
+        => MarkDirty(part, DirtyLevel.Full);
 
     // Transform changed → upgrade to Full
-    private void OnTransformInvalidated(Part geometry)
-        => MarkDirty(geometry, DirtyLevel.Full);
+    private void OnTransformInvalidated(Part part)
+        => MarkDirty(part, DirtyLevel.Full);
 
     // Custom attributes changed → lightweight per-leaf path
-    private void OnAttributesInvalidated(Part geometry)
-        => MarkDirty(geometry, DirtyLevel.AttributesOnly);
+    private void OnAttributesInvalidated(Part part)
+        => MarkDirty(part, DirtyLevel.AttributesOnly);
 
     /// <summary>
     /// Start tracking a component's geometry and optional transform.
     /// </summary>
-    public void Track(Part geometry)
+    public void Track(Part part)
     {
-        if (geometry == null || _handlers.ContainsKey(geometry)) return;
+        if (part == null || _handlers.ContainsKey(part)) return;
 
-        var geoHandler = () => OnGeometryInvalidated(geometry);
-        geometry.Geometry?.Subscribe(geoHandler);
+        var geoHandler = () => OnGeometryInvalidated(part);
+        part.Geometry?.Subscribe(geoHandler);
 
         System.Action? xformHandler = null;
-        if (geometry.Transform is not null)
+        if (part.Transform is not null)
         {
-            xformHandler = () => OnTransformInvalidated(geometry);
-            geometry.Transform.Subscribe(xformHandler);
+            xformHandler = () => OnTransformInvalidated(part);
+            part.Transform.Subscribe(xformHandler);
         }
 
         System.Action? attrHandler = null;
-        if (geometry.Attributes is not null)
+        if (part.Attributes is not null)
         {
-            attrHandler = () => OnAttributesInvalidated(geometry);
-            geometry.Attributes.Subscribe(attrHandler);
+            attrHandler = () => OnAttributesInvalidated(part);
+            part.Attributes.Subscribe(attrHandler);
         }
 
-        _handlers[geometry] = new Handlers(geoHandler, xformHandler, attrHandler);
-        _registeredComponents.Add(geometry);
+        _handlers[part] = new Handlers(geoHandler, xformHandler, attrHandler);
+        _registeredComponents.Add(part);
     }
 
     /// <summary>
@@ -180,16 +180,16 @@ internal class ChangeTracker
     }
 
     /// <summary>Stop tracking a component's geometry and transform.</summary>
-    public void Untrack(Part? geometry)
+    public void Untrack(Part? part)
     {
-        if (geometry == null || !_handlers.TryGetValue(geometry, out var h)) return;
-        _handlers.Remove(geometry);
-        geometry.Geometry?.Unsubscribe(h.Geometry);
+        if (part == null || !_handlers.TryGetValue(part, out var h)) return;
+        _handlers.Remove(part);
+        part.Geometry?.Unsubscribe(h.Geometry);
         if (h.Transform is not null)
-            geometry.Transform?.Unsubscribe(h.Transform);
+            part.Transform?.Unsubscribe(h.Transform);
         if (h.Attributes is not null)
-            geometry.Attributes?.Unsubscribe(h.Attributes);
-        _registeredComponents.Remove(geometry);
+            part.Attributes?.Unsubscribe(h.Attributes);
+        _registeredComponents.Remove(part);
     }
 
     /// <summary>Clear all tracked registrations and component references.
@@ -201,8 +201,8 @@ internal class ChangeTracker
         _collectionCleanups.Clear();
 
         var tracked = _registeredComponents.ToArray();
-        foreach (var geo in tracked)
-            Untrack(geo);
+        foreach (var part in tracked)
+            Untrack(part);
         lock (_dirtyLock)
         {
             _dirty.Clear();
