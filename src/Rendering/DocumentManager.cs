@@ -22,13 +22,13 @@ internal class DocumentManager
 	private const string ManagedObjectKey = "Rig.Managed";
 	readonly ILogger _log = Rig.Logging.Log.ForCategory("DocumentManager");
 
-	public void AddToDocument(RhinoDoc doc, Part rc, RenderTarget output)
+	public void AddToDocument(RhinoDoc doc, Part part, RenderTarget output)
 	{
-		var id = AddCore(doc, rc, output);
+		var id = AddCore(doc, part, output);
 
 		if (id != System.Guid.Empty)
 		{
-			_docIds[rc] = id;
+			_docIds[part] = id;
 		}
 	}
 
@@ -36,28 +36,28 @@ internal class DocumentManager
 	/// Removes any previously managed document object for this component
 	/// and re-adds based on the current output policy.
 	/// </summary>
-	public void Replace(RhinoDoc doc, Part rc, RenderTarget output)
+	public void Replace(RhinoDoc doc, Part part, RenderTarget output)
 	{
-		if (_docIds.TryGetValue(rc, out var oldId) && oldId != System.Guid.Empty)
+		if (_docIds.TryGetValue(part, out var oldId) && oldId != System.Guid.Empty)
 		{
 			DeleteManaged(doc, oldId);
-			_docIds.Remove(rc);
+			_docIds.Remove(part);
 		}
 
-		AddToDocument(doc, rc, output);
+		AddToDocument(doc, part, output);
 	}
 
-	private System.Guid AddCore(RhinoDoc doc, Part rc, RenderTarget output)
+	private System.Guid AddCore(RhinoDoc doc, Part part, RenderTarget output)
 	{
 		GeometryBase geometry = null;
 
 		try
 		{
-			geometry = rc.Geometry?.Value;
+			geometry = part.Geometry?.Value;
 		}
 		catch (System.Exception ex)
 		{
-			_log.LogError(ex, "Failed to get Geometry on {TypeName}", rc.GetType().Name);
+			_log.LogError(ex, "Failed to get Geometry on {TypeName}", part.GetType().Name);
 		}
 
 		if (geometry == null)
@@ -65,10 +65,10 @@ internal class DocumentManager
 			return System.Guid.Empty;
 		}
 
-		var attrs = ResolveAttributes(rc);
+		var attrs = ResolveAttributes(part);
 
 		// Apply component transform if present
-		var transform = rc.Transform?.Value;
+		var transform = part.Transform?.Value;
 		GeometryBase docGeometry;
 		if (transform.HasValue && transform.Value.IsValid && transform.Value != Transform.Identity)
 		{
@@ -94,15 +94,15 @@ internal class DocumentManager
 	/// Builds <see cref="ObjectAttributes"/> from the component's attributes,
 	/// defaulting the name and tagging the object as managed.
 	/// </summary>
-	private static ObjectAttributes ResolveAttributes(Part rc)
+	private static ObjectAttributes ResolveAttributes(Part part)
 	{
-		ObjectAttributes attrs = rc.Attributes?.Value?.Duplicate() ?? new ObjectAttributes();
+		ObjectAttributes attrs = part.Attributes?.Value?.Duplicate() ?? new ObjectAttributes();
 
 		// Override name from the component if we have one and the attributes don't specify one.
 
 		if (string.IsNullOrEmpty(attrs.Name))
 		{
-			attrs.Name = rc.GetType().Name;
+			attrs.Name = part.GetType().Name;
 		}
 
 		// Tag the object
@@ -114,29 +114,29 @@ internal class DocumentManager
 	/// <summary>
 	/// Removes the managed document object for this component.
 	/// </summary>
-	public void Delete(RhinoDoc doc, Part rc)
+	public void Delete(RhinoDoc doc, Part part)
 	{
-		if (!_docIds.TryGetValue(rc, out var id) || id == System.Guid.Empty)
+		if (!_docIds.TryGetValue(part, out var id) || id == System.Guid.Empty)
 		{
 			return;
 		}
 
 		DeleteManaged(doc, id);
-		_docIds.Remove(rc);
+		_docIds.Remove(part);
 	}
 
 	/// <summary>
 	/// Updates display attributes (name and colour) on the existing managed
 	/// document object without changing its underlying geometry.
 	/// </summary>
-	public void ModifyAttributes(RhinoDoc doc, Part rc)
+	public void ModifyAttributes(RhinoDoc doc, Part part)
 	{
-		if (!_docIds.TryGetValue(rc, out var id) || id == System.Guid.Empty)
+		if (!_docIds.TryGetValue(part, out var id) || id == System.Guid.Empty)
 		{
 			return;
 		}
 
-		var attrs = ResolveAttributes(rc);
+		var attrs = ResolveAttributes(part);
 
 		doc.Objects.ModifyAttributes(id, attrs, true);
 	}
