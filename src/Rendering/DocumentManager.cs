@@ -156,10 +156,9 @@ internal class DocumentManager
 			ReferenceObjects = true
 		};
 
-		var toRemove = System
-			.Linq.Enumerable
-			.ToList(System.Linq.Enumerable.Where(doc.Objects.GetObjectList(settings),
-				o => o.Attributes.GetUserString(ManagedObjectKey) != null));
+		var toRemove = doc.Objects.GetObjectList(settings)
+			.Where(o => o.Attributes.GetUserString(ManagedObjectKey) != null)
+			.ToList();
 
 		foreach (var obj in toRemove)
 		{
