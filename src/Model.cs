@@ -16,7 +16,7 @@ namespace Rig;
 ///     protected override void Configure(ModelBuilder builder)
 ///     {
 ///         builder.Root&lt;MyRoot&gt;();
-///         builder.Panel&lt;MyControls&gt;();  // optional — auto-registers as Controls singleton
+///         builder.Controls&lt;MyControls&gt;();  // optional — auto-registers as Controls singleton
 ///     }
 /// }
 /// </code></summary>
@@ -24,7 +24,7 @@ public abstract class Model
 {
     /// <summary>
     /// Called once to build the object graph. Declare your root via <see cref="ModelBuilder.Root{T}"/>
-    /// and optionally your UI via <see cref="ModelBuilder.Panel{T}"/>.
+    /// and optionally your UI via <see cref="ModelBuilder.Controls{T}"/>.
     /// </summary>
     protected abstract void Configure(ModelBuilder builder);
 
