@@ -81,20 +81,19 @@ public sealed class ModelBuilder
 
         foreach (var (name, objectsList) in groups)
         {
-            string      capturedName    = name;
             RhinoObject[] rhinoObjects  = objectsList.ToArray();
 
-            Services.AddKeyedSingleton(typeof(RhinoObject), capturedName, (_, _) => rhinoObjects[0]);
-            Services.AddKeyedSingleton(typeof(RhinoObject[]), capturedName, (_, _) => rhinoObjects);
+            Services.AddKeyedSingleton(typeof(RhinoObject), name, (_, _) => rhinoObjects[0]);
+            Services.AddKeyedSingleton(typeof(RhinoObject[]), name, (_, _) => rhinoObjects);
 
-            Services.AddKeyedSingleton(typeof(RhinoInput), capturedName,
-                (sp, _) => new RhinoInput(capturedName,
+            Services.AddKeyedSingleton(typeof(RhinoInput), name,
+                (sp, _) => new RhinoInput(name,
                     sp.GetRequiredService<RhinoDoc>(),
                     sp.GetRequiredService<ObjectChangeHub>()));
 
-            Services.AddKeyedSingleton(typeof(RhinoInput[]), capturedName, (sp, _) =>
+            Services.AddKeyedSingleton(typeof(RhinoInput[]), name, (sp, _) =>
             {
-                var single = sp.GetRequiredKeyedService<RhinoInput>(capturedName);
+                var single = sp.GetRequiredKeyedService<RhinoInput>(name);
                 var arr = new RhinoInput[rhinoObjects.Length];
                 for (var i = 0; i < arr.Length; i++) arr[i] = single;
                 return arr;
@@ -122,12 +121,12 @@ public sealed class ModelBuilder
             {
                 var matching = geometries.Where(g => type.IsInstanceOfType(g)).ToArray();
 
-                Services.AddKeyedSingleton(type, capturedName,
+                Services.AddKeyedSingleton(type, name,
                     (_, _) => matching[0]);
 
                 var typedArray = Array.CreateInstance(type, matching.Length);
                 Array.Copy(matching, typedArray, matching.Length);
-                Services.AddKeyedSingleton(type.MakeArrayType(), capturedName,
+                Services.AddKeyedSingleton(type.MakeArrayType(), name,
                     (_, _) => typedArray);
             }
         }
